@@ -135,6 +135,11 @@ namespace BetterHoe.Core
         }
     }
 
+    /// <summary>
+    /// The modifier a shortcut wants held, on either side. Kept in the config by name.
+    /// </summary>
+    internal enum KeyModifier { None, Shift, Ctrl, Alt }
+
     // A configurable key with an optional Shift, Ctrl or Alt modifier.
     internal sealed class KeyBinding
     {

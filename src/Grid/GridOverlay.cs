@@ -7,9 +7,10 @@ using UnityEngine;
 namespace BetterHoe.Grid
 {
     /// <summary>
-    /// Draws a grid of lines around the player's aim point on whole-metre coordinates, with chunk border
+    /// Draws a grid of lines around the player's aim point on world multiples of LineStep, with chunk border
     /// and chunk centre lines. It also draws a preview of what the hoe will change: the area or the marked
-    /// region with the result it gets, or a ramp with its blend band.
+    /// region with the result it gets and its ease, or a ramp with its blend band; and, on request, a
+    /// square grid over the face the player aims at.
     /// </summary>
     internal sealed class GridOverlay
     {
@@ -30,10 +31,11 @@ namespace BetterHoe.Grid
         };
 
         /// <summary>
-        /// Two layers so the grid and the tool preview rebuild on their own schedules.
+        /// Three layers so the grid, the tool preview and the wall grid rebuild on their own schedules.
         /// </summary>
         private readonly Layer _grid = new Layer("BetterHoe_Grid");
         private readonly Layer _area = new Layer("BetterHoe_Area");
+        private readonly Layer _wall = new Layer("BetterHoe_Wall");
 
         private Vector2Int _gridCenter;
         private bool _hasGrid;
@@ -45,6 +47,28 @@ namespace BetterHoe.Grid
         private object _areaKey;
         private bool _hasArea;
         private int _areaFrame = -100;
+
+        private object _wallKey;
+        private bool _hasWall;
+
+        private float _lineStep = 0.5f;
+
+        /// <summary>
+        /// Metres between the ground grid's lines, which lie on world multiples of it. A new step
+        /// rebuilds the grid on the next Show.
+        /// </summary>
+        public float LineStep
+        {
+            get => _lineStep;
+            set
+            {
+                if (value != _lineStep)
+                {
+                    _lineStep = value;
+                    _hasGrid = false;
+                }
+            }
+        }
 
         /// <summary>
         /// Shared by every instance and null until BindConfig has run, so BindConfig must come
@@ -104,10 +128,10 @@ namespace BetterHoe.Grid
                 new ConfigDescription("Height in metres above the ground, keeps lines clear of grass and z-fighting.",
                     new AcceptableValueRange<float>(0f, 1f)));
             _lineWidth = config.Bind("Grid Appearance", "Line Width", 0.06f,
-                new ConfigDescription("Width in metres of the grid lines at 2 m intervals.",
+                new ConfigDescription("Width in metres of every second grid line.",
                     new AcceptableValueRange<float>(0.01f, 1f)));
             _minorLineScale = config.Bind("Grid Appearance", "Minor Line Width Scale", 0.5f,
-                new ConfigDescription("Width of the 1 m lines between the 2 m lines, as a fraction of Line Width.",
+                new ConfigDescription("Width of the grid lines between the full-width ones, as a fraction of Line Width.",
                     new AcceptableValueRange<float>(0.1f, 1f)));
             _lineColor = config.Bind("Grid Appearance", "Line Color", new Color(1f, 1f, 1f, 0.3f),
                 "Colour (including alpha) of the grid lines.");
@@ -138,14 +162,16 @@ namespace BetterHoe.Grid
         }
 
         /// <summary>
-        /// Shows the grid and the area the hoe changes, with the result the tool gives it.
+        /// Shows the grid and the area the hoe changes, with the result the tool gives it and the ease
+        /// around it. Band maps each eased vertex to its weight, and is empty when no ease applies.
         /// </summary>
-        public void Show(Vector3 aim, Area area, HoeTool tool, float value)
+        public void Show(Vector3 aim, Area area, HoeTool tool, float value, IReadOnlyDictionary<(int cx, int cz), float> band)
         {
             ShowGrid(aim);
             // The aim height is the fallback for terrain that cannot be read. It is not in the
-            // key, so it alone does not trigger a rebuild.
-            ShowArea((area, tool, value), () => BuildArea(area, tool, value, aim.y));
+            // key, so it alone does not trigger a rebuild. The band compares by reference, and
+            // the tool hands a new one whenever the ease changes.
+            ShowArea((area, tool, value, band), () => BuildArea(area, tool, value, band, aim.y));
         }
 
         /// <summary>
@@ -194,14 +220,14 @@ namespace BetterHoe.Grid
 
         /// <summary>
         /// Shows the grid, the marked region with the result the tool gives it, and the brush. Allowed is
-        /// the part of the brush within reach, or null when none of it is.
+        /// the part of the brush within reach, or null when none of it is. Band is the region's ease, as in Show.
         /// </summary>
-        public void ShowRegion(Vector3 aim, Area brush, Area? allowed, HoeTool tool, float value)
+        public void ShowRegion(Vector3 aim, Area brush, Area? allowed, HoeTool tool, float value, IReadOnlyDictionary<(int cx, int cz), float> band)
         {
             ShowGrid(aim);
             // MarkedRegion.Version is part of the key, so marking or unmarking ground rebuilds at
             // once despite the slower region refresh.
-            ShowArea((MarkedRegion.Version, brush, allowed, tool, value), () => BuildRegion(brush, allowed, tool, value, aim.y), RegionRefreshFrames);
+            ShowArea((MarkedRegion.Version, brush, allowed, tool, value, band), () => BuildRegion(brush, allowed, tool, value, band, aim.y), RegionRefreshFrames);
         }
 
         /// <summary>
@@ -225,11 +251,38 @@ namespace BetterHoe.Grid
             _area.SetActive(_hasArea);
         }
 
-        /// <summary>Hides both layers; their meshes are kept for the next Show.</summary>
+        /// <summary>
+        /// Shows a square grid of lines step apart over the face through the aim with that normal, on
+        /// world multiples of step, and, when level has a value, a line at that height.
+        /// </summary>
+        public void ShowWall(Vector3 aim, Vector3 normal, float step, float? level)
+        {
+            // Nothing on the face changes with the terrain, so only a new key rebuilds it.
+            object key = (aim, normal, step, level);
+            if (!_hasWall || !key.Equals(_wallKey))
+            {
+                if (_wall.Ensure())
+                {
+                    BuildWall(aim, normal, step, level);
+                    _wallKey = key;
+                    _hasWall = true;
+                }
+            }
+            _wall.SetActive(_hasWall);
+        }
+
+        /// <summary>Hides the wall grid alone; its mesh is kept for the next ShowWall.</summary>
+        public void HideWall()
+        {
+            _wall.SetActive(false);
+        }
+
+        /// <summary>Hides every layer; their meshes are kept for the next Show.</summary>
         public void Hide()
         {
             _grid.SetActive(false);
             _area.SetActive(false);
+            _wall.SetActive(false);
         }
 
         /// <summary>Frees the meshes and their GameObjects.</summary>
@@ -237,13 +290,15 @@ namespace BetterHoe.Grid
         {
             _grid.Destroy();
             _area.Destroy();
+            _wall.Destroy();
             // Reset so the next Show rebuilds into the freshly created layers.
             _hasGrid = false;
             _hasArea = false;
+            _hasWall = false;
         }
 
         /// <summary>
-        /// Every grid line at once: a line every metre, wider on every second one, plus the chunk border
+        /// Every grid line at once: a line every LineStep, wider on every second one, plus the chunk border
         /// and chunk centre lines. Each line follows the ground and fades out with distance from the centre.
         /// </summary>
         private void BuildGrid(Vector2Int center, float fallbackHeight)
@@ -253,20 +308,22 @@ namespace BetterHoe.Grid
 
             int radius = Radius;
             float minorWidth = _lineWidth.Value * _minorLineScale.Value;
+            float step = LineStep;
 
-            for (int offset = -radius; offset <= radius; offset++)
+            void AddLines(bool alongZ, int centre)
             {
-                int lineX = center.x + offset;
-                int lineZ = center.y + offset;
-
-                // Lines on even coordinates are full width and odd ones use the minor width, for
-                // example 0.06 × 0.5 = 0.03 m with the defaults.
-                float widthX = Mod(lineX, MajorInterval) == 0 ? _lineWidth.Value : minorWidth;
-                float widthZ = Mod(lineZ, MajorInterval) == 0 ? _lineWidth.Value : minorWidth;
-
-                AddGridLine(terrainMesh, true, lineX, center, radius, widthX, _lineColor.Value, Lift, fallbackHeight, true);
-                AddGridLine(terrainMesh, false, lineZ, center, radius, widthZ, _lineColor.Value, Lift, fallbackHeight, true);
+                // The lines are the multiples of the step within the radius of the centre.
+                for (int index = Mathf.CeilToInt((centre - radius) / step); index <= Mathf.FloorToInt((centre + radius) / step); index++)
+                {
+                    // Even multiples are full width and odd ones use the minor width, for example
+                    // 0.06 × 0.5 = 0.03 m with the defaults.
+                    float width = Mod(index, MajorInterval) == 0 ? _lineWidth.Value : minorWidth;
+                    AddGridLine(terrainMesh, alongZ, index * step, center, radius, width, _lineColor.Value, Lift, fallbackHeight, true);
+                }
             }
+
+            AddLines(true, center.x);
+            AddLines(false, center.y);
 
             // Chunk lines go into their own builder, so they end up in submesh 1 apart from the
             // metre lines.
@@ -305,7 +362,7 @@ namespace BetterHoe.Grid
             }
         }
 
-        private static void AddGridLine(MeshBuilder mesh, bool alongZ, int line, Vector2Int center, int radius, float width, Color color, float lift, float fallbackHeight, bool fade)
+        private static void AddGridLine(MeshBuilder mesh, bool alongZ, float line, Vector2Int center, int radius, float width, Color color, float lift, float fallbackHeight, bool fade)
         {
             List<Vector3> points = new List<Vector3>();
             List<Color> colors = new List<Color>();
@@ -316,21 +373,18 @@ namespace BetterHoe.Grid
 
             for (int i = -radius; i <= radius; i++)
             {
-                int x = alongZ ? line : start + i;
-                int z = alongZ ? start + i : line;
+                float x = alongZ ? line : start + i;
+                float z = alongZ ? start + i : line;
 
-                // Heights are sampled only at whole metres, so lines follow the ground at 1 m
-                // resolution.
-                points.Add(new Vector3(x, TerrainHeights.Get(x, z, fallbackHeight) + lift, z));
+                // Heights are sampled only at whole metres along the line, so lines follow the
+                // ground at 1 m resolution. The ground is read between vertices too, since a line
+                // may lie off the whole metres.
+                points.Add(new Vector3(x, TerrainHeights.GroundAt(x, z, fallbackHeight) + lift, z));
 
                 float alpha = color.a;
                 if (fade)
                 {
-                    float distanceFromCenter = Mathf.Sqrt(offsetOfLine * offsetOfLine + i * i);
-                    // Alpha falls linearly from full at FadeStart to zero at Radius. With Radius
-                    // 10 and FadeStart 5, a point 7.5 m from the centre keeps half its alpha, and
-                    // corners beyond 10 m get none.
-                    alpha *= Mathf.Clamp01(1f - ((distanceFromCenter - FadeStart) / (Radius - FadeStart)));
+                    alpha *= Fade(Mathf.Sqrt(offsetOfLine * offsetOfLine + i * i));
                 }
 
                 colors.Add(new Color(color.r, color.g, color.b, alpha));
@@ -339,7 +393,79 @@ namespace BetterHoe.Grid
             mesh.AddRibbon(points, colors, width);
         }
 
-        private void BuildArea(Area area, HoeTool tool, float value, float fallbackHeight)
+        private static float Fade(float distanceFromCenter)
+        {
+            // Alpha falls linearly from full at FadeStart to zero at Radius. With Radius 10 and
+            // FadeStart 5, a point 7.5 m from the centre keeps half its alpha, and corners beyond
+            // 10 m get none.
+            return Mathf.Clamp01(1f - ((distanceFromCenter - FadeStart) / (Radius - FadeStart)));
+        }
+
+        /// <summary>
+        /// A square grid over the face through the aim: lines step apart along the face and up it, on world
+        /// multiples of step, fading out as the ground grid does, with the level line in the second submesh.
+        /// </summary>
+        private void BuildWall(Vector3 aim, Vector3 normal, float step, float? level)
+        {
+            MeshBuilder gridMesh = new MeshBuilder();
+            MeshBuilder levelMesh = new MeshBuilder();
+
+            int radius = Radius;
+            float minorWidth = _lineWidth.Value * _minorLineScale.Value;
+            normal = normal.normalized;
+            // The face's two axes: level along it, and up it across that. On an upright face the
+            // second is straight up, so its multiples are world heights, as Level ground snaps them.
+            Vector3 along = Vector3.Cross(Vector3.up, normal).normalized;
+            Vector3 up = Vector3.Cross(normal, along).normalized;
+            // Lifted off the face as the ground grid is off the ground.
+            Vector3 lift = normal * Lift;
+
+            void AddLines(Vector3 across, Vector3 direction)
+            {
+                // The aim's coordinate across the lines is measured from the world origin, so the
+                // lines fall on world multiples of the step.
+                float aimAcross = Vector3.Dot(aim, across);
+                for (int index = Mathf.CeilToInt((aimAcross - radius) / step); index <= Mathf.FloorToInt((aimAcross + radius) / step); index++)
+                {
+                    float offset = (index * step) - aimAcross;
+                    float width = Mod(index, MajorInterval) == 0 ? _lineWidth.Value : minorWidth;
+                    AddWallLine(gridMesh, aim + (across * offset) + lift, offset, direction, normal, width, _lineColor.Value);
+                }
+            }
+
+            AddLines(along, up);
+            AddLines(up, along);
+
+            if (level.HasValue)
+            {
+                // Straight up or down the face from the aim to the level height.
+                float offset = (level.Value - aim.y) / up.y;
+                AddWallLine(levelMesh, aim + (up * offset) + lift, offset, along, normal, _areaLineWidth.Value, _previewColor.Value);
+            }
+
+            _wall.Apply(gridMesh, levelMesh);
+        }
+
+        /// <summary>
+        /// A straight line over a face through middle, out to the grid's radius either way. Offset is the
+        /// line's distance from the aim, for the fade. It is widened within the face rather than flat like
+        /// a ribbon, so lines up the face keep their width.
+        /// </summary>
+        private static void AddWallLine(MeshBuilder mesh, Vector3 middle, float offset, Vector3 direction, Vector3 normal, float width, Color color)
+        {
+            Vector3 side = Vector3.Cross(normal, direction) * (width / 2f);
+            Color Faded(int i) => new Color(color.r, color.g, color.b, color.a * Fade(Mathf.Sqrt((offset * offset) + (i * i))));
+
+            // One quad a metre, each end faded by its own distance from the aim.
+            for (int i = -Radius; i < Radius; i++)
+            {
+                Vector3 start = middle + (direction * i);
+                Vector3 end = middle + (direction * (i + 1));
+                mesh.AddQuad(start - side, start + side, end + side, end - side, Faded(i), Faded(i), Faded(i + 1), Faded(i + 1));
+            }
+        }
+
+        private void BuildArea(Area area, HoeTool tool, float value, IReadOnlyDictionary<(int cx, int cz), float> band, float fallbackHeight)
         {
             MeshBuilder surface = new MeshBuilder();
             MeshBuilder lines = new MeshBuilder();
@@ -415,6 +541,8 @@ namespace BetterHoe.Grid
                 }
             }
 
+            AddEaseBand(surface, band, (x, z) => x >= area.MinX && x <= area.MaxX && z >= area.MinZ && z <= area.MaxZ, tool, value, lift, fallbackHeight);
+
             float width = _areaLineWidth.Value;
             float GroundLift(int i, int j) => ground[i, j] + lift + 0.01f;
             float ResultLift(int i, int j) => ResultHeight(ground, natural, i, j, tool, value) + lift + 0.01f;
@@ -448,7 +576,7 @@ namespace BetterHoe.Grid
         /// brush: its cells tinted when part of it is within reach, and its outline, in the out-of-range
         /// colour when none of it is.
         /// </summary>
-        private void BuildRegion(Area fullBrush, Area? allowed, HoeTool tool, float value, float fallbackHeight)
+        private void BuildRegion(Area fullBrush, Area? allowed, HoeTool tool, float value, IReadOnlyDictionary<(int cx, int cz), float> band, float fallbackHeight)
         {
             MeshBuilder surface = new MeshBuilder();
             MeshBuilder lines = new MeshBuilder();
@@ -558,6 +686,9 @@ namespace BetterHoe.Grid
                     }
                 }
             }
+
+            // The heights table holds exactly the region's vertices, the core the band eases from.
+            AddEaseBand(surface, band, (x, z) => heights.ContainsKey((x, z)), tool, value, lift, fallbackHeight);
 
             // When nothing is in reach the whole brush is shown in the out-of-range colour,
             // outline only.
@@ -747,6 +878,47 @@ namespace BetterHoe.Grid
                     mesh.AddQuad(points[i, j], points[i + 1, j], points[i + 1, j + 1], points[i, j + 1],
                         colors[i, j], colors[i + 1, j], colors[i + 1, j + 1], colors[i, j + 1]);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The ease around an area or the marked region: every cell with a corner in the band, each corner at
+        /// the height the ease gives it and tinted in the blend colour by its weight, as beside a ramp.
+        /// Corners in the core take the full weight and those past the band none, so the tint fades from
+        /// the core's edge out to where the ease stops.
+        /// </summary>
+        private static void AddEaseBand(MeshBuilder mesh, IReadOnlyDictionary<(int cx, int cz), float> band, System.Func<int, int, bool> inCore, HoeTool tool, float value, float lift, float fallbackHeight)
+        {
+            Color color = _blendColor.Value;
+            // As opaque at its strongest as the ramp's band.
+            float alpha = Mathf.Clamp01(_fillAlpha.Value * 2f);
+
+            Vector3 Corner(int x, int z, out Color tint)
+            {
+                float weight = band.TryGetValue((x, z), out float eased) ? eased : inCore(x, z) ? 1f : 0f;
+                if (!TerrainHeights.TryGet(x, z, out float ground, out float natural))
+                {
+                    ground = natural = fallbackHeight;
+                }
+                tint = new Color(color.r, color.g, color.b, alpha * weight);
+                return new Vector3(x, EdgeBlend.Target(tool.Shape, value, x, z, ground, natural, weight) + lift, z);
+            }
+
+            // Each band point is a corner of the four cells around it. The set draws a cell shared by
+            // several band points once.
+            HashSet<(int x, int z)> cells = new HashSet<(int x, int z)>();
+            foreach ((int x, int z) in band.Keys)
+            {
+                cells.UnionWith(new[] { (x - 1, z - 1), (x - 1, z), (x, z - 1), (x, z) });
+            }
+
+            foreach ((int x, int z) in cells)
+            {
+                Vector3 a = Corner(x, z, out Color colorA);
+                Vector3 b = Corner(x, z + 1, out Color colorB);
+                Vector3 c = Corner(x + 1, z + 1, out Color colorC);
+                Vector3 d = Corner(x + 1, z, out Color colorD);
+                mesh.AddQuad(a, b, c, d, colorA, colorB, colorC, colorD);
             }
         }
 
@@ -963,8 +1135,8 @@ namespace BetterHoe.Grid
                 }
 
                 // With 32-bit indices one mesh can hold more than 65,535 vertices. At Radius 32
-                // the grid alone has 130 lines of 65 points with two vertices each, which is
-                // 16,900 vertices before the chunk lines.
+                // and a 0.5 m step the grid alone has 258 lines of 65 points with two vertices
+                // each, which is 33,540 vertices before the chunk lines.
                 _mesh = new Mesh { name = _name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
                 /* The mesh is rebuilt often while the hoe moves. */
                 _mesh.MarkDynamic();

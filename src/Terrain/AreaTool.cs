@@ -724,7 +724,7 @@ namespace BetterHoe.Terrain
             // next to the region down towards 0 at the blend's reach.
             foreach ((int x, int z) in core)
             {
-                EdgeBlend.AddEdit(edits, tool, x, z, value, presence: 1f);
+                EdgeBlend.AddEdit(edits, tool, x, z, value, weight: 1f);
             }
             foreach (KeyValuePair<(int cx, int cz), float> edit in band)
             {
@@ -1329,13 +1329,13 @@ namespace BetterHoe.Terrain
             // Heights go in first, then the band, then paint over the area.
             TerrainEdits edits = new TerrainEdits();
             // Paint-only tools skip the height edits inside the area.
-            if (tool.Shape != ShapeMode.Paint)
+            if (tool.Shape != ShapeMode.None)
             {
                 for (int x = area.MinX; x <= area.MaxX; x++)
                 {
                     for (int z = area.MinZ; z <= area.MaxZ; z++)
                     {
-                        EdgeBlend.AddEdit(edits, tool, x, z, value, presence: 1f);
+                        EdgeBlend.AddEdit(edits, tool, x, z, value, weight: 1f);
                     }
                 }
             }
