@@ -109,9 +109,9 @@ namespace UnityEngine
                 GameObject root = original is Component component ? component.gameObject : original as GameObject;
                 if (root == null)
                 {
-                    // A plain asset (mesh, material, texture): a shallow copy of its fields is enough.
+                    // A plain asset (mesh, material, texture): its own lists and arrays are copied.
                     Object clone = (Object)FormatterServices.GetUninitializedObject(original.GetType());
-                    CopyFields(original, clone, value => value);
+                    CopyFields(original, clone, new Copier().Remap);
                     return clone;
                 }
                 var copier = new Copier();
@@ -254,8 +254,6 @@ namespace UnityEngine
         internal static void Track(GameObject copy) => All.Add(copy);
 
         public Transform transform { get; private set; }
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 

@@ -32,10 +32,6 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.Left;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
 
-        public float preferredWidth => GetPreferredValues(text).x;
-
-        public float preferredHeight => GetPreferredValues(text).y;
-
         /// <summary>The size the given text would take at this font size, without setting it.</summary>
         public Vector2 GetPreferredValues(string text) => Measure.Size(text, fontSize);
 
