@@ -41,7 +41,10 @@ namespace BetterHoe
                 LocalizationManager.Instance.GetLocalization().AddJsonFile("English", texts.ReadToEnd());
             }
             _harmony = new Harmony(Guid);
-            SafePatcher.PatchAll(_harmony, Config, Logger);
+            if (SafePatcher.PatchAll(_harmony, Config, Logger))
+            {
+                Logger.LogInfo("Patches applied.");
+            }
         }
 
         private void Update()
