@@ -1,8 +1,10 @@
-// The host example: plays the game's part for the mod. It builds the stand-in world (three by three
-// zones of uneven ground, the player at the origin), loads the mod through the stand-in Chainloader
-// (and the hammer add-on with --hammer, which then selects each piece built), then reads one
-// command a line and prints what the player would see. Run `help` for the commands. The game's own
-// Console class hides System.Console here.
+/*
+ * The host example: plays the game's part for the mod. It builds the stand-in world (three by three
+ * zones of uneven ground, the player at the origin), loads the mod through the stand-in Chainloader
+ * (and the hammer add-on with --hammer, which then selects each piece built), then reads one
+ * command a line and prints what the player would see. Run `help` for the commands. The game's own
+ * Console class hides System.Console here.
+ */
 using System;
 using System.IO;
 using System.Linq;

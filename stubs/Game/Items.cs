@@ -1,6 +1,8 @@
-// Stand-in for the game's items and build pieces: ItemDrop with its item data, the player's
-// Inventory, the piece tables and pieces the hoe builds, and the two prefab registries, ObjectDB
-// (items) and ZNetScene (every prefab), which fill themselves from the world's prefabs as they wake.
+/*
+ * Stand-in for the game's items and build pieces: ItemDrop with its item data, the player's
+ * Inventory, the piece tables and pieces the hoe builds, and the two prefab registries, ObjectDB
+ * (items) and ZNetScene (every prefab), which fill themselves from the world's prefabs as they wake.
+ */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,7 @@
-// Stand-in for the rest of the game that the mod asks: no-build locations and private areas (the
-// host and the tests place them through World), the prefab-name and stable-hash helpers.
+/*
+ * Stand-in for the rest of the game that the mod asks: no-build locations and private areas (the
+ * host and the tests place them through World), the prefab-name and stable-hash helpers.
+ */
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,7 +1,9 @@
-// Stand-in for the game's network objects. There is one peer, so a ZNetView delivers an RPC at
-// once to the handlers registered on it under that name, each with its own copy of a package as a
-// receiver would get it; IsOwner answers from Owned, which the host and the tests may set. ZPackage
-// really writes and reads its values in order.
+/*
+ * Stand-in for the game's network objects. There is one peer, so a ZNetView delivers an RPC at
+ * once to the handlers registered on it under that name, each with its own copy of a package as a
+ * receiver would get it; IsOwner answers from Owned, which the host and the tests may set. ZPackage
+ * really writes and reads its values in order.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,9 +1,11 @@
-// Stand-in for the game's characters: Humanoid with its right hand and equipment visuals, and the
-// local Player with place mode. Player.Update does the game's part while a build tool is held: the
-// debug keys in debug mode, the build menu's input, the ray test for the aim, rotating by scroll,
-// placing on a left click (a hoe piece runs its TerrainOp on the ground) and copying on a middle
-// click. Messages are kept in a list for the host to print. AimAt and SelectPiece are stand-in only:
-// the host and the tests aim and choose through them. GameCamera follows the aim.
+/*
+ * Stand-in for the game's characters: Humanoid with its right hand and equipment visuals, and the
+ * local Player with place mode. Player.Update does the game's part while a build tool is held: the
+ * debug keys in debug mode, the build menu's input, the ray test for the aim, rotating by scroll,
+ * placing on a left click (a hoe piece runs its TerrainOp on the ground) and copying on a middle
+ * click. Messages are kept in a list for the host to print. AimAt and SelectPiece are stand-in only:
+ * the host and the tests aim and choose through them. GameCamera follows the aim.
+ */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

@@ -1,9 +1,11 @@
-// Stand-in for the game's terrain. The world is cut into 64 m zones, each a Heightmap with its
-// ground on a (64+1)x(64+1) vertex grid and a TerrainComp (made on the first change) that holds the
-// level and smooth deltas, the modified flags and the paint mask of those vertices. Poking the
-// heightmap rebuilds its heights and paint from the compiler, so what GetHeight, GetWorldHeight,
-// ZoneSystem.GetGroundHeight and GetPaint read back follows every change. A HeightmapCollider lets
-// Physics.Raycast hit the ground. TerrainOp is what placing a vanilla hoe piece does to the ground.
+/*
+ * Stand-in for the game's terrain. The world is cut into 64 m zones, each a Heightmap with its
+ * ground on a (64+1)x(64+1) vertex grid and a TerrainComp (made on the first change) that holds the
+ * level and smooth deltas, the modified flags and the paint mask of those vertices. Poking the
+ * heightmap rebuilds its heights and paint from the compiler, so what GetHeight, GetWorldHeight,
+ * ZoneSystem.GetGroundHeight and GetPaint read back follows every change. A HeightmapCollider lets
+ * Physics.Raycast hit the ground. TerrainOp is what placing a vanilla hoe piece does to the ground.
+ */
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -205,7 +207,7 @@ public class HeightmapCollider : Collider
         for (float distance = 0f; distance <= maxDistance; distance += Step)
         {
             Vector3 point = ray.GetPoint(distance);
-            if (!map.Sample(point, out float height, out _))
+            if (!map.Sample(OntoEdge(map, point), out float height, out _))
             {
                 previous = -1f;
                 continue;
@@ -226,7 +228,7 @@ public class HeightmapCollider : Collider
             {
                 float middle = (above + below) / 2f;
                 Vector3 probe = ray.GetPoint(middle);
-                map.Sample(probe, out float ground, out _);
+                map.Sample(OntoEdge(map, probe), out float ground, out _);
                 if (probe.y > ground)
                 {
                     above = middle;
@@ -236,7 +238,7 @@ public class HeightmapCollider : Collider
                     below = middle;
                 }
             }
-            Vector3 hit = ray.GetPoint(below);
+            Vector3 hit = OntoEdge(map, ray.GetPoint(below));
             map.Sample(hit, out float surface, out Vector3 normal);
             hitInfo = new RaycastHit
             {
@@ -248,6 +250,16 @@ public class HeightmapCollider : Collider
             return true;
         }
         return false;
+    }
+
+    // A point less than a step past the map's edge, held onto the edge, so a ray that meets the
+    // ground right at a zone border is caught by the map it leaves instead of lost between the two.
+    private static Vector3 OntoEdge(Heightmap map, Vector3 point)
+    {
+        float half = map.m_width * map.m_scale / 2f;
+        Vector3 centre = map.transform.position;
+        float Hold(float value, float middle) => Mathf.Abs(value - middle) - half <= Step ? Mathf.Clamp(value, middle - half, middle + half) : value;
+        return new Vector3(Hold(point.x, centre.x), point.y, Hold(point.z, centre.z));
     }
 }
 

@@ -1,7 +1,9 @@
-// Stand-in for the game's interface: Localization (the game's English words, and AddWord for the
-// ones a mod brings), ZInput's buttons read from Unity's Input, the key hints with their build-hints
-// panel, the hud's piece selection and the build menu's tabs, and the menus, chat, console, text
-// input and map, none of which is ever open here.
+/*
+ * Stand-in for the game's interface: Localization (the game's English words, and AddWord for the
+ * ones a mod brings), ZInput's buttons read from Unity's Input, the key hints with their build-hints
+ * panel, the hud's piece selection and the build menu's tabs, and the menus, chat, console, text
+ * input and map, none of which is ever open here.
+ */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;

@@ -1,10 +1,12 @@
-// Stand-in only: sets up the game's world for the host example and the tests, as loading a world
-// does in the game. Create makes the vanilla prefabs (the Hoe with its piece table of the vanilla
-// hoe pieces and their icons, a stone, a workbench and a wood wall), ZNetScene and ObjectDB, square
-// 64 m zones of ground around the origin, the local player there with a camera, and the hud with the
-// build menu and the key hints laid out as the game has them. Build, AddNoBuildLocation and
-// AddPrivateArea put pieces, no-build locations and other players' wards into the world, and Find
-// finds an object by name.
+/*
+ * Stand-in only: sets up the game's world for the host example and the tests, as loading a world
+ * does in the game. Create makes the vanilla prefabs (the Hoe with its piece table of the vanilla
+ * hoe pieces and their icons, a stone, a workbench and a wood wall), ZNetScene and ObjectDB, square
+ * 64 m zones of ground around the origin, the local player there with a camera, and the hud with the
+ * build menu and the key hints laid out as the game has them. Build, AddNoBuildLocation and
+ * AddPrivateArea put pieces, no-build locations and other players' wards into the world, and Find
+ * finds an object by name.
+ */
 using System;
 using System.Collections.Generic;
 using TMPro;

@@ -1,6 +1,8 @@
-// Stand-in for Unity's player loop and its clock. The engine isn't here, so the host calls
-// Engine.RunFrame once a frame: Time.frameCount goes up, every active MonoBehaviour gets Start (once)
-// and Update, then LateUpdate, and then the frame's input is cleared.
+/*
+ * Stand-in for Unity's player loop and its clock. The engine isn't here, so the host calls
+ * Engine.RunFrame once a frame: Time.frameCount goes up, every active MonoBehaviour gets Start (once)
+ * and Update, then LateUpdate, and then the frame's input is cleared.
+ */
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,6 +1,8 @@
-// Stand-in for Unity's legacy Input and its KeyCode. There is no keyboard or mouse here: the host sets
-// the state (Hold, Release, Press, Scroll), the mod and the other stand-ins read it, and
-// Engine.RunFrame clears what lasts one frame only.
+/*
+ * Stand-in for Unity's legacy Input and its KeyCode. There is no keyboard or mouse here: the host sets
+ * the state (Hold, Release, Press, Scroll), the mod and the other stand-ins read it, and
+ * Engine.RunFrame clears what lasts one frame only.
+ */
 using System.Collections.Generic;
 
 namespace UnityEngine

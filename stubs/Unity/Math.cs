@@ -1,5 +1,7 @@
-// Stand-in for Unity's math types (vectors, rotations, colours, rectangles, bounds and Mathf). The mod
-// can't have the engine here, so these are plain structs that do the arithmetic the mod relies on.
+/*
+ * Stand-in for Unity's math types (vectors, rotations, colours, rectangles, bounds and Mathf). The mod
+ * can't have the engine here, so these are plain structs that do the arithmetic the mod relies on.
+ */
 using System;
 
 namespace UnityEngine

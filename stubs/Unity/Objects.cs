@@ -1,6 +1,8 @@
-// Stand-in for Unity's object model: Object with the engine's null rules, GameObject, Component,
-// Behaviour and MonoBehaviour, Instantiate (a deep copy of a GameObject tree) and Destroy. Message
-// methods (Awake, OnEnable, OnDisable, OnDestroy) are found by reflection as the engine does.
+/*
+ * Stand-in for Unity's object model: Object with the engine's null rules, GameObject, Component,
+ * Behaviour and MonoBehaviour, Instantiate (a deep copy of a GameObject tree) and Destroy. Message
+ * methods (Awake, OnEnable, OnDisable, OnDestroy) are found by reflection as the engine does.
+ */
 using System;
 using System.Collections;
 using System.Collections.Generic;

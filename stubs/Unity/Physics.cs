@@ -1,6 +1,8 @@
-// Stand-in for Unity's physics queries: layers by name, colliders with bounds, closest points and ray
-// tests, and Physics.Raycast, which asks every active, enabled collider on a layer in the mask and
-// keeps the nearest hit. There is no simulation.
+/*
+ * Stand-in for Unity's physics queries: layers by name, colliders with bounds, closest points and ray
+ * tests, and Physics.Raycast, which asks every active, enabled collider on a layer in the mask and
+ * keeps the nearest hit. There is no simulation.
+ */
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,8 @@
-// Stand-in for Unity's rendering objects. Nothing is drawn on a screen: meshes keep what is set on
-// them, renderers and materials keep their settings, and textures, render textures and
-// Graphics.Blit hold and copy real pixels, so icons made from other icons can be read back.
+/*
+ * Stand-in for Unity's rendering objects. Nothing is drawn on a screen: meshes keep what is set on
+ * them, renderers and materials keep their settings, and textures, render textures and
+ * Graphics.Blit hold and copy real pixels, so icons made from other icons can be read back.
+ */
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,7 @@
-// Stand-in for TextMeshPro's UI text. Nothing is drawn: the text and its settings are kept, and
-// measuring is plain (characters times a fixed width), enough for layouts to size captions.
+/*
+ * Stand-in for TextMeshPro's UI text. Nothing is drawn: the text and its settings are kept, and
+ * measuring is plain (characters times a fixed width), enough for layouts to size captions.
+ */
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,6 +1,8 @@
-// Stand-in for Unity's Transform and RectTransform: the parent/child tree, local and world positions,
-// rotations and scales, Find by path, and a RectTransform whose rect and corners follow its anchors,
-// pivot and size within its parent's rect.
+/*
+ * Stand-in for Unity's Transform and RectTransform: the parent/child tree, local and world positions,
+ * rotations and scales, Find by path, and a RectTransform whose rect and corners follow its anchors,
+ * pivot and size within its parent's rect.
+ */
 using System;
 using System.Collections;
 using System.Collections.Generic;

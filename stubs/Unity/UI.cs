@@ -1,7 +1,9 @@
-// Stand-in for Unity's UI: canvases, canvas groups, graphics (Image, Text, Outline) and the layout
-// components. Nothing is drawn; the components keep their values, and a plain layout pass sizes
-// rects from their content and lines children up in layout groups, so corners and widths can be
-// measured.
+/*
+ * Stand-in for Unity's UI: canvases, canvas groups, graphics (Image, Text, Outline) and the layout
+ * components. Nothing is drawn; the components keep their values, and a plain layout pass sizes
+ * rects from their content and lines children up in layout groups, so corners and widths can be
+ * measured.
+ */
 using System.Collections.Generic;
 
 namespace UnityEngine
