@@ -52,13 +52,13 @@ public sealed class FeatureSafetyTests
     public void CoreCodeMeetingAMissingMemberTurnsTheWholeModOff()
     {
         using var copy = new SecondCopy("");
-        copy.ThrowFrom("BetterHoe.Equip.PhantomHoe", "get_Item", new MissingFieldException("ItemDrop", "m_gone"));
-        TestGame.Player.m_inventory.ContainsItem(TestGame.Player.GetRightItem());
+        copy.ThrowFrom("BetterHoe.Terrain.AreaTool", "TryPlace", new MissingFieldException("Piece", "m_gone"));
+        TestGame.Player.TryPlacePiece(null);
         Assert.False(copy.ModEnabled);
         Assert.False(copy.IsOn("Hoe menu title"));
         Assert.Contains("The mod is off: MissingFieldException", copy.Log);
         TestGame.Frames();
-        Assert.False(copy.Patches(typeof(Inventory).GetMethod("ContainsItem")));
+        Assert.False(copy.Patches(typeof(Player).GetMethod("TryPlacePiece")));
         // The mod the loader started is untouched.
         Assert.True(BetterHoe.Core.SafePatcher.ModEnabled);
     }
@@ -73,7 +73,20 @@ public sealed class FeatureSafetyTests
 
         public SecondCopy(string config)
         {
-            _mod = new AssemblyLoadContext(null).LoadFromAssemblyPath(typeof(BetterHoePlugin).Assembly.Location);
+            // Harmony tells patch methods apart by their module's id and token, so each copy gets a
+            // module id of its own; otherwise unpatching one copy would unpatch the others too.
+            Assembly first = typeof(BetterHoePlugin).Assembly;
+            byte[] image = File.ReadAllBytes(first.Location);
+            byte[] id = first.ManifestModule.ModuleVersionId.ToByteArray();
+            byte[] newId = Guid.NewGuid().ToByteArray();
+            for (int at = 0; at <= image.Length - id.Length; at++)
+            {
+                if (image.AsSpan(at, id.Length).SequenceEqual(id))
+                {
+                    newId.CopyTo(image, at);
+                }
+            }
+            _mod = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(image));
             string path = Path.Combine(TestGame.ConfigDirectory, Guid.NewGuid().ToString("N") + ".cfg");
             File.WriteAllText(path, config);
             System.Console.SetOut(_log);

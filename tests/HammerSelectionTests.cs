@@ -1,0 +1,65 @@
+/*
+ * Job 12, the hammer add-on's selection, which the tests load: Alt clicks on a selected piece mark
+ * or unmark the ground under it, and the ground grid's step follows the hammer's snap. The add-on
+ * can't be unloaded within the run, so its absence is left to the host example. The wall stands in
+ * the west zone at x -88, z -20.
+ */
+using BetterHammer.Api;
+using BetterHoe.Terrain;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public sealed class HammerSelectionTests
+{
+    public HammerSelectionTests() => TestGame.Begin();
+
+    private static string LastMessage => TestGame.Player.Messages[TestGame.Player.Messages.Count - 1].Text;
+
+    private static int GridVertices => World.Find("BetterHoe_Grid").GetComponent<MeshFilter>().sharedMesh.vertexCount;
+
+    [Fact]
+    public void AltClicksOnASelectedPieceMarkAndUnmarkItsFootprint()
+    {
+        Piece wall = World.Build("woodwall", TestGame.Ground(-88f, -20f)).GetComponent<Piece>();
+        BetterHammerApi.Select(wall);
+        try
+        {
+            TestGame.AimWith("raise_v2", -88f, -24f);
+            TestGame.Player.transform.position = TestGame.Ground(-88f, -24f);
+            TestGame.Player.AimAt(new Vector3(-88f, wall.transform.position.y + 1f, -20.25f));
+            TestGame.Frames(2);
+            Assert.Equal(Time.frameCount, BetterHammerApi.ShownOnFrame);
+
+            TestGame.Press(KeyCode.Mouse2, KeyCode.LeftAlt);
+            Assert.Equal("4 cells marked under the selection", LastMessage);
+            Assert.True(MarkedRegion.Contains(-89, -21) && MarkedRegion.Contains(-88, -20));
+            TestGame.Press(KeyCode.Mouse1, KeyCode.LeftAlt);
+            Assert.Equal("4 cells unmarked under the selection", LastMessage);
+            Assert.True(MarkedRegion.IsEmpty);
+            Assert.False(Hud.IsPieceSelectionVisible());
+        }
+        finally
+        {
+            BetterHammerApi.ClearSelection();
+        }
+    }
+
+    [Fact]
+    public void GroundGridStepFollowsTheHammersSnap()
+    {
+        TestGame.AimWith("raise_v2", -88f, -30f);
+        int halfMetre = GridVertices;
+        BetterHammerApi.GridSnap = 0.25f;
+        try
+        {
+            TestGame.Frames(2);
+            // Forty more lines each way, each of 21 points with two vertices.
+            Assert.Equal(halfMetre + 2 * 40 * 21 * 2, GridVertices);
+        }
+        finally
+        {
+            BetterHammerApi.GridSnap = 0.5f;
+        }
+    }
+}
