@@ -23,7 +23,8 @@ public sealed class FeatureSafetyTests
     [Fact]
     public void DisabledFeaturesTurnsNamedFeaturesOffAndWarnsOfUnknownNames()
     {
-        using var copy = new SecondCopy("[Debug]\nDisabledFeatures = key HINTS, , Nope\n");
+        using var copy = new SecondCopy();
+        copy.PatchAll("[Debug]\nDisabledFeatures = key HINTS, , Nope\n");
         Assert.True(copy.ModEnabled);
         Assert.False(copy.IsOn("Key hints"));
         Assert.True(copy.IsOn("Hoe menu title"));
@@ -34,7 +35,8 @@ public sealed class FeatureSafetyTests
     [Fact]
     public void FeatureMeetingAMissingMemberGoesOffAloneAndIsUnpatched()
     {
-        using var copy = new SecondCopy("");
+        using var copy = new SecondCopy();
+        copy.PatchAll("");
         copy.ThrowFrom("BetterHoe.UI.HoeKeyHints", "AfterUpdateHints", new MissingMethodException("KeyHints", "m_gone"));
         // Swallowed by the guard, so the game's own call goes on.
         KeyHints.instance.UpdateHints();
@@ -51,7 +53,8 @@ public sealed class FeatureSafetyTests
     [Fact]
     public void CoreCodeMeetingAMissingMemberTurnsTheWholeModOff()
     {
-        using var copy = new SecondCopy("");
+        using var copy = new SecondCopy();
+        copy.PatchAll("");
         copy.ThrowFrom("BetterHoe.Terrain.AreaTool", "TryPlace", new MissingFieldException("Piece", "m_gone"));
         TestGame.Player.TryPlacePiece(null);
         Assert.False(copy.ModEnabled);
@@ -62,68 +65,79 @@ public sealed class FeatureSafetyTests
         // The mod the loader started is untouched.
         Assert.True(BetterHoe.Core.SafePatcher.ModEnabled);
     }
+}
 
-    private sealed class SecondCopy : IDisposable
+/// <summary>
+/// A second copy of the mod, with static state of its own, beside the one the loader started.
+/// </summary>
+internal sealed class SecondCopy : IDisposable
+{
+    private readonly Assembly _mod;
+    private readonly Harmony _harmony = new Harmony("tests.secondcopy");
+    private readonly Harmony _faults = new Harmony("tests.faults");
+    private readonly StringWriter _log = new StringWriter();
+    private readonly TextWriter _console = System.Console.Out;
+
+    public SecondCopy()
     {
-        private readonly Assembly _mod;
-        private readonly Harmony _harmony = new Harmony("tests.secondcopy");
-        private readonly Harmony _faults = new Harmony("tests.faults");
-        private readonly StringWriter _log = new StringWriter();
-        private readonly TextWriter _console = System.Console.Out;
-
-        public SecondCopy(string config)
+        // Harmony tells patch methods apart by their module's id and token, so each copy gets a
+        // module id of its own; otherwise unpatching one copy would unpatch the others too.
+        Assembly first = typeof(BetterHoePlugin).Assembly;
+        byte[] image = File.ReadAllBytes(first.Location);
+        byte[] id = first.ManifestModule.ModuleVersionId.ToByteArray();
+        byte[] newId = Guid.NewGuid().ToByteArray();
+        for (int at = 0; at <= image.Length - id.Length; at++)
         {
-            // Harmony tells patch methods apart by their module's id and token, so each copy gets a
-            // module id of its own; otherwise unpatching one copy would unpatch the others too.
-            Assembly first = typeof(BetterHoePlugin).Assembly;
-            byte[] image = File.ReadAllBytes(first.Location);
-            byte[] id = first.ManifestModule.ModuleVersionId.ToByteArray();
-            byte[] newId = Guid.NewGuid().ToByteArray();
-            for (int at = 0; at <= image.Length - id.Length; at++)
+            if (image.AsSpan(at, id.Length).SequenceEqual(id))
             {
-                if (image.AsSpan(at, id.Length).SequenceEqual(id))
-                {
-                    newId.CopyTo(image, at);
-                }
+                newId.CopyTo(image, at);
             }
-            _mod = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(image));
-            string path = Path.Combine(TestGame.ConfigDirectory, Guid.NewGuid().ToString("N") + ".cfg");
-            File.WriteAllText(path, config);
-            System.Console.SetOut(_log);
-            Call("PatchAll", _harmony, new ConfigFile(path, true), new ManualLogSource("Second"));
         }
+        _mod = new AssemblyLoadContext(null).LoadFromStream(new MemoryStream(image));
+        System.Console.SetOut(_log);
+    }
 
-        public string Log => _log.ToString();
+    /// <summary>Applies the copy's patches with a config file of that text.</summary>
+    public void PatchAll(string config)
+    {
+        string path = Path.Combine(TestGame.ConfigDirectory, Guid.NewGuid().ToString("N") + ".cfg");
+        File.WriteAllText(path, config);
+        Patcher("PatchAll", _harmony, new ConfigFile(path, true), new ManualLogSource("Second"));
+    }
 
-        public bool ModEnabled => (bool)Call("get_ModEnabled");
+    public string Log => _log.ToString();
 
-        public bool IsOn(string feature) => (bool)Call("IsOn", feature);
+    public bool ModEnabled => (bool)Patcher("get_ModEnabled");
 
-        public bool Patches(MethodBase original)
-        {
-            var info = Harmony.GetPatchInfo(original);
-            return info != null && info.Owners.Contains(_harmony.Id);
-        }
+    public bool IsOn(string feature) => (bool)Patcher("IsOn", feature);
 
-        public void ThrowFrom(string type, string method, Exception exception)
-        {
-            _thrown = exception;
-            _faults.Patch(AccessTools.Method(_mod.GetType(type), method),
-                prefix: new HarmonyMethod(typeof(SecondCopy), nameof(Throw)));
-        }
+    public bool Patches(MethodBase original)
+    {
+        var info = Harmony.GetPatchInfo(original);
+        return info != null && info.Owners.Contains(_harmony.Id);
+    }
 
-        private static Exception _thrown;
+    public void ThrowFrom(string type, string method, Exception exception)
+    {
+        _thrown = exception;
+        _faults.Patch(AccessTools.Method(_mod.GetType(type), method),
+            prefix: new HarmonyMethod(typeof(SecondCopy), nameof(Throw)));
+    }
 
-        private static void Throw() => throw _thrown;
+    private static Exception _thrown;
 
-        private object Call(string method, params object[] arguments)
-            => _mod.GetType("BetterHoe.Core.SafePatcher").GetMethod(method).Invoke(null, arguments);
+    private static void Throw() => throw _thrown;
 
-        public void Dispose()
-        {
-            System.Console.SetOut(_console);
-            _faults.UnpatchAll(_faults.Id);
-            _harmony.UnpatchAll(_harmony.Id);
-        }
+    /// <summary>Calls a static method of one of the copy's classes.</summary>
+    public object Call(string type, string method, params object[] arguments)
+        => AccessTools.Method(_mod.GetType(type), method).Invoke(null, arguments);
+
+    private object Patcher(string method, params object[] arguments) => Call("BetterHoe.Core.SafePatcher", method, arguments);
+
+    public void Dispose()
+    {
+        System.Console.SetOut(_console);
+        _faults.UnpatchAll(_faults.Id);
+        _harmony.UnpatchAll(_harmony.Id);
     }
 }

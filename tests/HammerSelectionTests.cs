@@ -1,10 +1,14 @@
 /*
  * Job 12, the hammer add-on's selection, which the tests load: Alt clicks on a selected piece mark
- * or unmark the ground under it, and the ground grid's step follows the hammer's snap. The add-on
- * can't be unloaded within the run, so its absence is left to the host example. The wall stands in
- * the west zone at x -88, z -20.
+ * or unmark the ground under it, and the ground grid's step follows the hammer's snap. Without the
+ * add-on the bridge answers as if nothing were selected. The walls stand in the west zone at x -88,
+ * z -20 and -40.
  */
+using System.Collections.Generic;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BetterHammer.Api;
+using BetterHoe.Core;
 using BetterHoe.Terrain;
 using UnityEngine;
 using Xunit;
@@ -60,6 +64,30 @@ public sealed class HammerSelectionTests
         finally
         {
             BetterHammerApi.GridSnap = 0.5f;
+        }
+    }
+
+    [Fact]
+    public void WithoutTheAddOnTheBridgeAnswersAsIfNothingWereSelected()
+    {
+        // The bridge looks for the add-on once a run, so a second copy of the mod looks while the
+        // loader lists none.
+        Chainloader.PluginInfos.Remove(HammerBridge.BetterHammerGuid, out PluginInfo hammer);
+        try
+        {
+            using var copy = new SecondCopy();
+            const string bridge = "BetterHoe.Core.HammerBridge";
+            Piece piece = World.Build("woodwall", TestGame.Ground(-88f, -40f)).GetComponent<Piece>();
+            BetterHammerApi.Select(piece);
+            Assert.Empty((List<Piece>)copy.Call(bridge, "Selection"));
+            Assert.False((bool)copy.Call(bridge, "IsSelected", piece));
+            Assert.Null(copy.Call(bridge, "GridSnapDistance"));
+            copy.Call(bridge, "ShowSelection");
+        }
+        finally
+        {
+            BetterHammerApi.ClearSelection();
+            Chainloader.PluginInfos[HammerBridge.BetterHammerGuid] = hammer;
         }
     }
 }
