@@ -158,19 +158,17 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    /// <summary>A setting's description, its acceptable values and tags for settings editors.</summary>
+    /// <summary>A setting's description and its acceptable values; no settings editor reads the tags here.</summary>
     public class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     /// <summary>Which values a setting takes. Others are brought into line when set.</summary>

@@ -37,10 +37,7 @@ namespace BepInEx
     {
         public BepInDependency(string dependencyGuid)
         {
-            DependencyGUID = dependencyGuid;
         }
-
-        public string DependencyGUID { get; }
     }
 
     /// <summary>Where plugins keep their settings files. LoadPlugin sets it.</summary>

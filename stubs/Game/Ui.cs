@@ -166,7 +166,7 @@ public partial class Chat : MonoBehaviour
 
 public partial class Minimap : MonoBehaviour
 {
-    public enum MapMode { None, Small, Large }
+    public enum MapMode { None, Large }
 
     public static Minimap instance;
 

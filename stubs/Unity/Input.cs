@@ -160,7 +160,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
         private static float _scroll;
 
@@ -177,10 +176,7 @@ namespace UnityEngine
         public static void Release(KeyCode key)
         {
             Pressed.Remove(key);
-            if (Held.Remove(key))
-            {
-                Up.Add(key);
-            }
+            Held.Remove(key);
         }
 
         /// <summary>Stand-in only: the key is held and down for the next frame, then released.</summary>
@@ -197,7 +193,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             Down.Clear();
-            Up.Clear();
             _scroll = 0f;
             var pressed = new List<KeyCode>(Pressed);
             foreach (KeyCode key in pressed)
@@ -210,14 +205,10 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         public static Vector2 mouseScrollDelta => new Vector2(0f, _scroll);
-
-        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? _scroll : 0f;
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Unity's rendering objects. Nothing is drawn on a screen: meshes keep what is set on
- * them, renderers and materials keep their settings, and textures, render textures and
+ * them, renderers keep their settings, and textures, render textures and
  * Graphics.Blit hold and copy real pixels, so icons made from other icons can be read back.
  */
 using System;
@@ -18,8 +18,6 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
     }
 }
 
@@ -28,10 +26,6 @@ namespace UnityEngine
     public enum MeshTopology
     {
         Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5,
     }
 
     public sealed class Mesh : Object
@@ -132,8 +126,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-
         public Material[] sharedMaterials { get; set; } = new Material[0];
 
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
@@ -165,31 +157,22 @@ namespace UnityEngine
     {
         public Material(Shader shader)
         {
-            this.shader = shader;
             name = shader != null ? shader.name : "";
         }
-
-        public Shader shader { get; set; }
     }
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
     }
 
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Default = 7,
     }
 
     public enum RenderTextureReadWrite
     {
-        Default = 0,
-        Linear = 1,
         sRGB = 2,
     }
 
@@ -324,9 +307,6 @@ namespace UnityEngine
         // Sprites here aren't packed into atlases, so the texture rect is the sprite's rect.
         public Rect textureRect => rect;
 
-        /// <summary>The pivot in pixels from the rect's bottom-left corner.</summary>
-        public Vector2 pivot { get; private set; }
-
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
@@ -334,7 +314,6 @@ namespace UnityEngine
             {
                 texture = texture,
                 rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 pixelsPerUnit = pixelsPerUnit,
             };
     }

@@ -12,12 +12,8 @@ namespace UnityEngine
     {
         UpperLeft = 0,
         UpperCenter = 1,
-        UpperRight = 2,
         MiddleLeft = 3,
-        MiddleCenter = 4,
         MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
         LowerRight = 8,
     }
 
@@ -154,7 +150,6 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained = 0,
-            MinSize = 1,
             PreferredSize = 2,
         }
 
