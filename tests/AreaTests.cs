@@ -13,13 +13,6 @@ public sealed class AreaTests
 {
     public AreaTests() => TestGame.Begin();
 
-    /// <summary>Aims the piece at x, z and clicks it there once.</summary>
-    private static void Use(string piece, float x, float z)
-    {
-        TestGame.AimWith(piece, x, z);
-        TestGame.Press(KeyCode.Mouse0);
-    }
-
     /// <summary>The paint's colour at x, z; edits leave the mask's alpha as it was.</summary>
     private static void AssertPaint(Color expected, float x, float z)
     {
@@ -34,28 +27,28 @@ public sealed class AreaTests
         float beside = TestGame.Height(-88, -78);
         float beyond = TestGame.Height(-90, -78);
         float aimed = TestGame.Ground(-85, -78).y;
-        Use("mud_road_v2", -85, -78);
+        TestGame.Use("mud_road_v2", -85, -78);
         Assert.Equal(aimed, TestGame.Height(-87, -80), 3);
         Assert.Equal(aimed, TestGame.Height(-83, -76), 3);
         // One metre out of a 2 m blend moves halfway.
         Assert.Equal((beside + aimed) / 2f, TestGame.Height(-88, -78), 3);
         Assert.Equal(beyond, TestGame.Height(-90, -78));
-        Use("raise_v2", -85, -78);
+        TestGame.Use("raise_v2", -85, -78);
         Assert.Equal(aimed + 0.5f, TestGame.Height(-85, -78), 3);
-        Use("BetterHoe_Lower", -85, -78);
+        TestGame.Use("BetterHoe_Lower", -85, -78);
         Assert.Equal(aimed, TestGame.Height(-85, -78), 3);
-        Use("BetterHoe_ResetHeight", -85, -78);
+        TestGame.Use("BetterHoe_ResetHeight", -85, -78);
         Assert.Equal(corner, TestGame.Height(-87, -80), 3);
 
         // A small bump, then Smooth over it brings it toward the ground around.
         float ground = TestGame.Height(-70, -78);
         TestGame.Setting<int>("Area", "Width").Value = 1;
         TestGame.Setting<int>("Area", "Length").Value = 1;
-        Use("raise_v2", -70, -78);
+        TestGame.Use("raise_v2", -70, -78);
         Assert.Equal(ground + 0.5f, TestGame.Height(-70, -78), 3);
         TestGame.Setting<int>("Area", "Width").Value = 4;
         TestGame.Setting<int>("Area", "Length").Value = 4;
-        Use("BetterHoe_Smooth", -70, -78);
+        TestGame.Use("BetterHoe_Smooth", -70, -78);
         Assert.InRange(TestGame.Height(-70, -78), ground + 0.05f, ground + 0.4f);
     }
 
@@ -67,11 +60,11 @@ public sealed class AreaTests
         try
         {
             float before = TestGame.Height(-55, -78);
-            Use("raise_v2", -55, -78);
+            TestGame.Use("raise_v2", -55, -78);
             Assert.Equal(before, TestGame.Height(-55, -78));
             Assert.Contains(TestGame.Player.Messages, message => message.Text == Localization.instance.Localize("$msg_nobuildzone"));
             before = TestGame.Height(-40, -78);
-            Use("raise_v2", -40, -78);
+            TestGame.Use("raise_v2", -40, -78);
             Assert.Equal(before, TestGame.Height(-40, -78));
             Assert.Contains(TestGame.Player.Messages, message => message.Text == Localization.instance.Localize("$msg_privatezone"));
         }
@@ -85,11 +78,11 @@ public sealed class AreaTests
     [Fact]
     public void PaintToolsPaintTheAreaAndKeepGroundPaintLeavesIt()
     {
-        Use("path_v2", -25, -78);
+        TestGame.Use("path_v2", -25, -78);
         AssertPaint(Heightmap.m_paintMaskDirt, -25, -78);
-        Use("paved_road_v2", -25, -78);
+        TestGame.Use("paved_road_v2", -25, -78);
         AssertPaint(Heightmap.m_paintMaskPaved, -24, -77);
-        Use("BetterHoe_Cultivate", -25, -78);
+        TestGame.Use("BetterHoe_Cultivate", -25, -78);
         AssertPaint(Heightmap.m_paintMaskCultivated, -26, -79);
         // Keep Ground Paint, by its key: Level changes the height and leaves the paint.
         float aimed = TestGame.Ground(-25, -78).y;
@@ -98,7 +91,7 @@ public sealed class AreaTests
         TestGame.Press(KeyCode.Mouse0);
         Assert.Equal(aimed, TestGame.Height(-27, -80), 3);
         AssertPaint(Heightmap.m_paintMaskCultivated, -25, -78);
-        Use("BetterHoe_ResetPaint", -25, -78);
+        TestGame.Use("BetterHoe_ResetPaint", -25, -78);
         AssertPaint(Heightmap.m_paintMaskNothing, -25, -78);
     }
 
@@ -156,7 +149,7 @@ public sealed class AreaTests
         TestGame.AimWith("mud_road_v2", -10, -78);
         TestGame.Press(KeyCode.Mouse2);
         Assert.True(AreaTool.HeightLocked);
-        Use("mud_road_v2", 5, -78);
+        TestGame.Use("mud_road_v2", 5, -78);
         Assert.Equal(locked, TestGame.Height(5, -78), 3);
 
         TestGame.Press(KeyCode.Mouse1, KeyCode.LeftControl);

@@ -18,8 +18,6 @@ public sealed class HammerSelectionTests
 {
     public HammerSelectionTests() => TestGame.Begin();
 
-    private static string LastMessage => TestGame.Player.Messages[TestGame.Player.Messages.Count - 1].Text;
-
     private static int GridVertices => World.Find("BetterHoe_Grid").GetComponent<MeshFilter>().sharedMesh.vertexCount;
 
     [Fact]
@@ -36,10 +34,10 @@ public sealed class HammerSelectionTests
             Assert.Equal(Time.frameCount, BetterHammerApi.ShownOnFrame);
 
             TestGame.Press(KeyCode.Mouse2, KeyCode.LeftAlt);
-            Assert.Equal("4 cells marked under the selection", LastMessage);
+            Assert.Equal("4 cells marked under the selection", TestGame.LastMessage);
             Assert.True(MarkedRegion.Contains(-89, -21) && MarkedRegion.Contains(-88, -20));
             TestGame.Press(KeyCode.Mouse1, KeyCode.LeftAlt);
-            Assert.Equal("4 cells unmarked under the selection", LastMessage);
+            Assert.Equal("4 cells unmarked under the selection", TestGame.LastMessage);
             Assert.True(MarkedRegion.IsEmpty);
             Assert.False(Hud.IsPieceSelectionVisible());
         }

@@ -12,12 +12,6 @@ public sealed class HistoryTests
 {
     public HistoryTests() => TestGame.Begin();
 
-    private static void Use(string piece, float x, float z)
-    {
-        TestGame.AimWith(piece, x, z);
-        TestGame.Press(KeyCode.Mouse0);
-    }
-
     private static void Undo() => TestGame.Press(UndoHistory.UndoKey.Key, KeyCode.LeftControl);
 
     private static void Redo() => TestGame.Press(UndoHistory.RedoKey.Key, KeyCode.LeftControl);
@@ -27,7 +21,7 @@ public sealed class HistoryTests
     {
         float height = TestGame.Height(-85, -88);
         Color paint = TestGame.Paint(-85, -88);
-        Use("raise_v2", -85, -88);
+        TestGame.Use("raise_v2", -85, -88);
         float raised = TestGame.Height(-85, -88);
         Color painted = TestGame.Paint(-85, -88);
         Assert.Equal(height + 0.5f, raised, 3);
@@ -49,7 +43,7 @@ public sealed class HistoryTests
             float height = TestGame.Height(-65, -88);
             for (int use = 0; use < 3; use++)
             {
-                Use("BetterHoe_Lower", -65, -88);
+                TestGame.Use("BetterHoe_Lower", -65, -88);
             }
             Undo();
             Undo();
@@ -70,7 +64,7 @@ public sealed class HistoryTests
         // ward covers one eased vertex of the eastern zone only.
         float west = TestGame.Height(31, -88);
         float east = TestGame.Height(33, -88);
-        Use("raise_v2", 32, -88);
+        TestGame.Use("raise_v2", 32, -88);
         PrivateArea ward = World.AddPrivateArea(TestGame.Ground(35, -88), 0.5f);
         try
         {

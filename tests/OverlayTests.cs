@@ -36,8 +36,7 @@ public sealed class OverlayTests
         Assert.InRange(region.min.x, 35.5f, 37.5f);
         Assert.InRange(region.max.x, 49.9f, 50.5f);
 
-        TestGame.AimWith("BetterHoe_Ramp", 44f, 48f);
-        TestGame.Press(KeyCode.Mouse0);
+        TestGame.Use("BetterHoe_Ramp", 44f, 48f);
         TestGame.AimWith("BetterHoe_Ramp", 52f, 48f);
         Mesh ramp = LayerMesh("BetterHoe_Area");
         Assert.InRange(ramp.bounds.min.x, 43.5f, 44.5f);

@@ -13,8 +13,6 @@ public sealed class RampTests
 {
     public RampTests() => TestGame.Begin();
 
-    private static string LastMessage => TestGame.Player.Messages[TestGame.Player.Messages.Count - 1].Text;
-
     private static void ClickAt(KeyCode button, float x, float z)
     {
         TestGame.AimWith("BetterHoe_Ramp", x, z);
@@ -26,17 +24,17 @@ public sealed class RampTests
     {
         float start = TestGame.Height(70f, -83f), end = TestGame.Height(78f, -83f), middle = TestGame.Height(74f, -83f);
         ClickAt(KeyCode.Mouse0, 70f, -83f);
-        Assert.Equal("Ramp start set: now use it at the end", LastMessage);
+        Assert.Equal("Ramp start set: now use it at the end", TestGame.LastMessage);
         ClickAt(KeyCode.Mouse0, 70.3f, -83f);
-        Assert.Equal("Ramp too short", LastMessage);
+        Assert.Equal("Ramp too short", TestGame.LastMessage);
         ClickAt(KeyCode.Mouse1, 74f, -83f);
-        Assert.Equal("Ramp cancelled", LastMessage);
+        Assert.Equal("Ramp cancelled", TestGame.LastMessage);
         // The right click went to the ramp alone, not to the build menu.
         Assert.False(Hud.IsPieceSelectionVisible());
         Assert.Equal(middle, TestGame.Height(74f, -83f), 3);
 
         ClickAt(KeyCode.Mouse0, 70f, -83f);
-        Assert.Equal("Ramp start set: now use it at the end", LastMessage);
+        Assert.Equal("Ramp start set: now use it at the end", TestGame.LastMessage);
         ClickAt(KeyCode.Mouse0, 78f, -83f);
 
         Assert.Equal((start + end) / 2f, TestGame.Height(74f, -83f), 2);

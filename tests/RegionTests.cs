@@ -14,8 +14,6 @@ public sealed class RegionTests
 {
     public RegionTests() => TestGame.Begin();
 
-    private static string LastMessage => TestGame.Player.Messages[TestGame.Player.Messages.Count - 1].Text;
-
     /// <summary>Marks (middle) or unmarks (right) the 4 x 4 m area around x, z with Alt held.</summary>
     private static void AltClick(KeyCode button, float x, float z)
     {
@@ -38,8 +36,7 @@ public sealed class RegionTests
         float first = TestGame.Height(-80f, 80f), second = TestGame.Height(-70f, 80f);
         float unmarked = TestGame.Height(-60f, 80f), between = TestGame.Height(-75f, 80f);
 
-        TestGame.AimWith("raise_v2", -80f, 80f);
-        TestGame.Press(KeyCode.Mouse0);
+        TestGame.Use("raise_v2", -80f, 80f);
 
         Assert.Equal(first + 0.5f, TestGame.Height(-80f, 80f), 2);
         Assert.Equal(second + 0.5f, TestGame.Height(-70f, 80f), 2);
@@ -59,7 +56,7 @@ public sealed class RegionTests
             Assert.Empty(TestGame.Player.Messages);
             AltClick(KeyCode.Mouse2, -60f, 80f);
             Assert.Equal(16, MarkedRegion.CellCount);
-            Assert.Equal("Marked ground too big: at most 8 m across", LastMessage);
+            Assert.Equal("Marked ground too big: at most 8 m across", TestGame.LastMessage);
             // Half of this one lies within 8 m of the far side of the region.
             AltClick(KeyCode.Mouse2, -74f, 80f);
             Assert.Equal(24, MarkedRegion.CellCount);
@@ -78,10 +75,10 @@ public sealed class RegionTests
         AltClick(KeyCode.Mouse2, -80f, 80f);
         TestGame.Press(KeyCode.Backspace);
         Assert.True(MarkedRegion.IsEmpty);
-        Assert.Equal("Marked ground cleared", LastMessage);
+        Assert.Equal("Marked ground cleared", TestGame.LastMessage);
         TestGame.Press(KeyCode.Backspace);
         Assert.Equal(16, MarkedRegion.CellCount);
-        Assert.Equal("16 cells marked again", LastMessage);
+        Assert.Equal("16 cells marked again", TestGame.LastMessage);
     }
 
     [Fact]
@@ -91,13 +88,13 @@ public sealed class RegionTests
         foreach ((string name, int cells) in new[] { ("Quarter chunk", 32 * 32), ("Half chunk", 32 * 64), ("Whole chunk", 64 * 64) })
         {
             TestGame.Press(KeyCode.Y);
-            Assert.Equal("Brush: " + name, LastMessage);
+            Assert.Equal("Brush: " + name, TestGame.LastMessage);
             AltClick(KeyCode.Mouse2, -80f, 80f);
             Assert.Equal(cells, MarkedRegion.CellCount);
         }
         Assert.Equal(new Area(-96, 32, 64, 64), MarkedRegion.Bounds);
         TestGame.Press(KeyCode.Y);
-        Assert.Equal("Brush: Width x Length", LastMessage);
+        Assert.Equal("Brush: Width x Length", TestGame.LastMessage);
     }
 
     [Fact]

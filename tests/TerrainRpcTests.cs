@@ -32,8 +32,7 @@ public sealed class TerrainRpcTests
         try
         {
             view.Owned = false;
-            TestGame.AimWith("raise_v2", 20, -78);
-            TestGame.Press(KeyCode.Mouse0);
+            TestGame.Use("raise_v2", 20, -78);
             Assert.Equal(height, TestGame.Height(20, -78));
             view.Owned = true;
             TestGame.Press(KeyCode.Mouse0);

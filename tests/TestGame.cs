@@ -119,6 +119,16 @@ internal static class TestGame
         Frames(2);
     }
 
+    /// <summary>Aims the piece at x, z and clicks it there once.</summary>
+    public static void Use(string piece, float x, float z)
+    {
+        AimWith(piece, x, z);
+        Press(KeyCode.Mouse0);
+    }
+
+    /// <summary>The text of the last message the player got.</summary>
+    public static string LastMessage => Player.Messages[Player.Messages.Count - 1].Text;
+
     public static Vector3 Ground(float x, float z)
     {
         ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z), out float height);
