@@ -1,8 +1,8 @@
 /*
  * Job 12, the hammer add-on's selection, which the tests load: Alt clicks on a selected piece mark
- * or unmark the ground under it, and the ground grid's step follows the hammer's snap. Without the
- * add-on the bridge answers as if nothing were selected. The walls stand in the west zone at x -88,
- * z -20 and -40.
+ * or unmark the ground under it, and the ground grid's step follows the hammer's snap, with a snap of
+ * 0 drawn as the 0.5 m grid. Without the add-on the bridge answers as if nothing were selected. The
+ * walls stand in the west zone at x -88, z -20 and -40; Level changes the ground at x -70, z 10.
  */
 using System.Collections.Generic;
 using BepInEx;
@@ -66,6 +66,28 @@ public sealed class HammerSelectionTests
     }
 
     [Fact]
+    public void AnAddOnSnapOfZeroDrawsTheHalfMetreGridAndLeavesLevelUnrounded()
+    {
+        TestGame.AimWith("mud_road_v2", -70f, 10f);
+        int halfMetre = GridVertices;
+        float aimed = TestGame.Height(-70f, 10f);
+        BetterHammerApi.GridSnap = 0f;
+        try
+        {
+            TestGame.Frames(2);
+            Assert.True(World.Find("BetterHoe_Grid").activeSelf);
+            Assert.Equal(halfMetre, GridVertices);
+            Input.Hold(KeyCode.LeftShift);
+            TestGame.Use("mud_road_v2", -70f, 10f);
+            Assert.Equal(aimed, TestGame.Height(-70f, 10f), 3);
+        }
+        finally
+        {
+            BetterHammerApi.GridSnap = 0.5f;
+        }
+    }
+
+    [Fact]
     public void WithoutTheAddOnTheBridgeAnswersAsIfNothingWereSelected()
     {
         // The bridge looks for the add-on once a run, so a second copy of the mod looks while the
@@ -81,6 +103,8 @@ public sealed class HammerSelectionTests
             Assert.False((bool)copy.Call(bridge, "IsSelected", piece));
             Assert.Null(copy.Call(bridge, "GridSnapDistance"));
             copy.Call(bridge, "ShowSelection");
+            // Without the add-on nothing asks it to show the selection.
+            Assert.NotEqual(Time.frameCount, BetterHammerApi.ShownOnFrame);
         }
         finally
         {

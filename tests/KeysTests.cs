@@ -71,7 +71,7 @@ public sealed class KeysTests
     public void OldKeyPlusModifierValuesMoveToKeyAndModifierEntries()
     {
         ConfigFile config = Config("[Keybinds]\nOld = F9 + LeftShift\nCurrent = F10\nKept = F11 + LeftAlt\nKept Modifier = Ctrl\n"
-            + "Several = F12 + LeftShift + LeftAlt + Tab\n");
+            + "Several = F12 + LeftShift + LeftAlt + Tab\nLower = y\n");
 
         KeyBinding old = KeyBinding.Bind(config, "Keybinds", "Old", KeyCode.A, KeyModifier.None, "");
         Assert.Equal((KeyCode.F9, KeyModifier.Shift), (old.Key, old.Modifier));
@@ -81,6 +81,7 @@ public sealed class KeysTests
         Assert.Equal((KeyCode.F11, KeyModifier.Ctrl), (kept.Key, kept.Modifier));
         KeyBinding several = KeyBinding.Bind(config, "Keybinds", "Several", KeyCode.A, KeyModifier.None, "");
         Assert.Equal((KeyCode.F12, KeyModifier.Alt), (several.Key, several.Modifier));
+        Assert.Equal(KeyCode.Y, KeyBinding.Bind(config, "Keybinds", "Lower", KeyCode.A, KeyModifier.None, "").Key);
         Assert.Contains("Old Modifier = Shift", File.ReadAllText(config.ConfigFilePath));
     }
 

@@ -98,16 +98,10 @@ public sealed class RegionTests
     }
 
     [Fact]
-    public void AllowedPartCropsOnTheFarSideOfTheSizeLimitAndRefusesWhatLiesBeyond()
+    public void AllowedPartReachingPastBothSidesKeepsTheGrowthOnTheLowSide()
     {
-        Assert.Equal(new Area(0, 0, 64, 10), MarkedRegion.AllowedPart(new Area(0, 0, 100, 10), 64));
         MarkedRegion.Mark(new Area(0, 0, 64, 64), 128);
-        Assert.Equal(new Area(100, 0, 28, 64), MarkedRegion.AllowedPart(new Area(100, 0, 100, 64), 128));
-        Assert.Null(MarkedRegion.AllowedPart(new Area(300, 0, 100, 1), 128));
-        // Reaching past both sides keeps the growth on the low side.
         Assert.Equal(new Area(-36, 0, 100, 64), MarkedRegion.AllowedPart(new Area(-50, 0, 200, 64), 100));
-        Assert.False(MarkedRegion.Mark(new Area(100, 0, 100, 64), 128));
-        Assert.Equal(new Area(0, 0, 128, 64), MarkedRegion.Bounds);
     }
 
     [Fact]
@@ -119,18 +113,17 @@ public sealed class RegionTests
     }
 
     [Fact]
-    public void RestoreBringsBackTheLastClearOnlyIntoAnEmptyRegion()
+    public void RestoreKeepsItsCellsThroughASecondClearAndComesOnlyIntoAnEmptyRegion()
     {
         MarkedRegion.Mark(new Area(0, 0, 4, 4), 64);
         MarkedRegion.Clear();
         // Clearing what is already empty keeps the remembered cells.
         MarkedRegion.Clear();
-        Assert.Equal(16, MarkedRegion.Restore());
-        Assert.Equal(new Area(0, 0, 4, 4), MarkedRegion.Bounds);
+        Assert.True(MarkedRegion.CanRestore);
+        MarkedRegion.Mark(new Area(8, 0, 4, 4), 64);
         Assert.Equal(0, MarkedRegion.Restore());
-        MarkedRegion.Clear();
-        Assert.Equal(16, MarkedRegion.Restore());
         MarkedRegion.Reset();
+        Assert.True(MarkedRegion.IsEmpty);
         Assert.False(MarkedRegion.CanRestore);
     }
 

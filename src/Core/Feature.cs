@@ -291,9 +291,9 @@ namespace BetterHoe.Core
             // reached by reflection, and a missing property makes the migration a no-op.
             var orphaned = AccessTools.Property(typeof(ConfigFile), "OrphanedEntries")?.GetValue(config)
                 as Dictionary<ConfigDefinition, string>;
-            // A value that already parses as a plain KeyCode is in the current format and is left
-            // alone.
-            if (orphaned == null || !orphaned.TryGetValue(keyDefinition, out string serialized) || Enum.TryParse(serialized, out KeyCode _))
+            // A value that already parses as a plain KeyCode, in any case as the config file reads
+            // it, is in the current format and is left alone.
+            if (orphaned == null || !orphaned.TryGetValue(keyDefinition, out string serialized) || Enum.TryParse(serialized, true, out KeyCode _))
             {
                 return;
             }

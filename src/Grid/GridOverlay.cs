@@ -51,7 +51,13 @@ namespace BetterHoe.Grid
         private object _wallKey;
         private bool _hasWall;
 
-        private float _lineStep = 0.5f;
+        /// <summary>
+        /// The step without the hammer add-on, also drawn for a step of 0 or below (the add-on's
+        /// snapping off), on which the line loops would never end.
+        /// </summary>
+        private const float DefaultLineStep = 0.5f;
+
+        private float _lineStep = DefaultLineStep;
 
         /// <summary>
         /// Metres between the ground grid's lines, which lie on world multiples of it. A new step
@@ -308,7 +314,7 @@ namespace BetterHoe.Grid
 
             int radius = Radius;
             float minorWidth = _lineWidth.Value * _minorLineScale.Value;
-            float step = LineStep;
+            float step = LineStep > 0f ? LineStep : DefaultLineStep;
 
             void AddLines(bool alongZ, int centre)
             {
@@ -419,6 +425,7 @@ namespace BetterHoe.Grid
             Vector3 up = Vector3.Cross(normal, along).normalized;
             // Lifted off the face as the ground grid is off the ground.
             Vector3 lift = normal * Lift;
+            step = step > 0f ? step : DefaultLineStep;
 
             void AddLines(Vector3 across, Vector3 direction)
             {

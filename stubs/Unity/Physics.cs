@@ -32,36 +32,14 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // The layers the game names, by number.
+        // The layers that the stand-in world uses, at the game's numbers.
         private static readonly string[] Names = new string[32];
 
         static LayerMask()
         {
-            Names[0] = "Default";
-            Names[1] = "TransparentFX";
-            Names[2] = "Ignore Raycast";
-            Names[4] = "Water";
-            Names[5] = "UI";
             Names[9] = "character";
             Names[10] = "piece";
             Names[11] = "terrain";
-            Names[12] = "item";
-            Names[13] = "ghost";
-            Names[14] = "character_trigger";
-            Names[15] = "static_solid";
-            Names[16] = "piece_nonsolid";
-            Names[17] = "character_ghost";
-            Names[18] = "hitbox";
-            Names[19] = "skybox";
-            Names[20] = "Default_small";
-            Names[21] = "WaterVolume";
-            Names[22] = "weapon";
-            Names[23] = "blocker";
-            Names[24] = "pathblocker";
-            Names[25] = "viewblock";
-            Names[26] = "character_net";
-            Names[27] = "character_noenv";
-            Names[28] = "vehicle";
         }
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);

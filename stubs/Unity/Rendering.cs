@@ -144,7 +144,7 @@ namespace UnityEngine
 
         static Shader()
         {
-            foreach (string name in new[] { "Standard", "Sprites/Default", "UI/Default", "Legacy Shaders/Particles/Alpha Blended", "Hidden/Internal-Colored" })
+            foreach (string name in new[] { "Sprites/Default", "Legacy Shaders/Particles/Alpha Blended", "Hidden/Internal-Colored" })
             {
                 BuiltIn[name] = new Shader { name = name };
             }
