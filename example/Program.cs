@@ -54,12 +54,18 @@ while ((line = System.Console.ReadLine()) != null)
             case "aim": player.AimAt(Ground(Number(1), Number(2)) + Vector3.up * (words.Length > 3 ? Number(3) : 0f)); break;
             case "build":
                 Piece built = World.Build(words[1], Ground(Number(2), Number(3)), words.Length > 4 ? Number(4) : 0f).GetComponent<Piece>();
+                // A name after the yaw names what is built, so that a middle click can copy it from a table holding that name.
+                if (words.Length > 5)
+                {
+                    built.name = words[5];
+                }
                 // With the add-on, the hammer selects what is built, as if the player had clicked it.
                 if (hammer)
                 {
                     BetterHammer.Api.BetterHammerApi.Select(built);
                 }
                 break;
+            case "snap": BetterHammer.Api.BetterHammerApi.GridSnap = Number(1); break;
             case "select": output.WriteLine(player.SelectPiece(words[1]) ? "selected " + words[1] : "can't select " + words[1]); break;
             case "frames":
                 for (int frame = words.Length > 1 ? (int)Number(1) : 1; frame > 0; frame--)
@@ -96,11 +102,11 @@ while ((line = System.Console.ReadLine()) != null)
                 }
                 GameObject title = World.Find("BetterHoe_MenuTitle");
                 output.WriteLine($"menu {(Hud.IsPieceSelectionVisible() ? "open" : "closed")}, title: "
-                    + (title != null && title.activeSelf ? title.GetComponent<TextMeshProUGUI>().text : "(none)"));
+                    + (title != null && title.activeInHierarchy ? title.GetComponent<TextMeshProUGUI>().text : "(none)"));
                 break;
             case "hand":
                 ItemDrop.ItemData item = player.GetRightItem();
-                output.WriteLine("right item: " + (item == null ? "none" : item.m_dropPrefab.name + (player.m_inventory.ContainsItem(item) ? "" : " (not in the inventory)"))
+                output.WriteLine("right item: " + (item == null ? "none" : item.m_dropPrefab.name + (player.m_inventory.m_inventory.Contains(item) ? "" : " (not in the inventory)"))
                     + ", place mode: " + (player.InPlaceMode() ? player.m_buildPieces.name : "off")
                     + ", right hand shows: " + string.Join(", ", player.m_visEquipment.m_rightHand.Cast<Transform>().Select(child => child.name)));
                 break;
@@ -115,7 +121,7 @@ while ((line = System.Console.ReadLine()) != null)
             case "config": output.Write(File.ReadAllText(plugin.Config.ConfigFilePath)); break;
             case "quit": return;
             default:
-                output.WriteLine("commands: hold|release|press KEY, scroll [N], aim X Z [UP], build PREFAB X Z [YAW], select PIECE, "
+                output.WriteLine("commands: hold|release|press KEY, scroll [N], aim X Z [UP], build PREFAB X Z [YAW] [NAME], snap S, select PIECE, "
                     + "frames [N], nobuild X Z R, ward X Z R, debug, terrain X0 Z0 X1 Z1, messages, readout, hints, overlay, menu, hand, "
                     + "icon PIECE, config, quit");
                 break;
