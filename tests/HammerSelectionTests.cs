@@ -34,12 +34,10 @@ public sealed class HammerSelectionTests
             Assert.Equal(Time.frameCount, BetterHammerApi.ShownOnFrame);
 
             TestGame.Press(KeyCode.Mouse2, KeyCode.LeftAlt);
-            // The wall spans x -89 to -87 and z -20.25 to -19.75: the cells centred on x -89, -88 and -87 in row -20.
-            Assert.Equal("3 cells marked under the selection", TestGame.LastMessage);
-            Assert.True(MarkedRegion.Contains(-89, -20) && MarkedRegion.Contains(-87, -20));
-            Assert.False(MarkedRegion.Contains(-88, -21));
+            Assert.Equal("4 cells marked under the selection", TestGame.LastMessage);
+            Assert.True(MarkedRegion.Contains(-89, -21) && MarkedRegion.Contains(-88, -20));
             TestGame.Press(KeyCode.Mouse1, KeyCode.LeftAlt);
-            Assert.Equal("3 cells unmarked under the selection", TestGame.LastMessage);
+            Assert.Equal("4 cells unmarked under the selection", TestGame.LastMessage);
             Assert.True(MarkedRegion.IsEmpty);
             Assert.False(Hud.IsPieceSelectionVisible());
         }

@@ -10,7 +10,8 @@ using UnityEngine;
 namespace BetterHoe.Terrain
 {
     /// <summary>
-    /// The cells a piece's solid collider occupies. Cells are centred on whole numbers.
+    /// The cells a piece's solid collider occupies. Cell x spans x to x + 1 and is named
+    /// by its lower corner, as in MarkedRegion.
     /// A cell counts when one of a few points inside it lies within the collider; concave
     /// mesh colliders count every cell of their bounds.
     /// </summary>
@@ -20,14 +21,14 @@ namespace BetterHoe.Terrain
         private const float Reach = 0.05f;
 
         /// <summary>
-        /// Five points relative to the cell's whole-number centre: the centre and four points
-        /// inset 0.2 from each corner.
+        /// Five points in cell-relative units: the centre and four points inset 0.2 from each
+        /// corner.
         /// </summary>
         private static readonly Vector2[] Samples =
         {
-            new Vector2(0f, 0f),
-            new Vector2(-0.3f, -0.3f), new Vector2(0.3f, -0.3f),
-            new Vector2(-0.3f, 0.3f), new Vector2(0.3f, 0.3f),
+            new Vector2(0.5f, 0.5f),
+            new Vector2(0.2f, 0.2f), new Vector2(0.8f, 0.2f),
+            new Vector2(0.2f, 0.8f), new Vector2(0.8f, 0.8f),
         };
 
         /// <summary>
@@ -64,17 +65,16 @@ namespace BetterHoe.Terrain
         private static void AddCells(Collider collider, HashSet<(int, int)> cells)
         {
             Bounds bounds = collider.bounds;
-            // Cell x spans x - 0.5 to x + 0.5, so the bounds' cells are their edges rounded.
-            int minX = Mathf.FloorToInt(bounds.min.x + 0.5f);
-            int minZ = Mathf.FloorToInt(bounds.min.z + 0.5f);
-            int maxX = Mathf.FloorToInt(bounds.max.x + 0.5f);
-            int maxZ = Mathf.FloorToInt(bounds.max.z + 0.5f);
+            int minX = Mathf.FloorToInt(bounds.min.x);
+            int minZ = Mathf.FloorToInt(bounds.min.z);
+            int maxX = Mathf.CeilToInt(bounds.max.x);
+            int maxZ = Mathf.CeilToInt(bounds.max.z);
             // Collider.ClosestPoint does not support non-convex mesh colliders, so those take
             // every cell of their bounds instead of being sampled.
             bool concave = collider is MeshCollider mesh && !mesh.convex;
-            for (int x = minX; x <= maxX; x++)
+            for (int x = minX; x < maxX; x++)
             {
-                for (int z = minZ; z <= maxZ; z++)
+                for (int z = minZ; z < maxZ; z++)
                 {
                     // A cell already added by another collider is not tested again.
                     if (cells.Contains((x, z)))
