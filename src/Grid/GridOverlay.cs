@@ -1112,6 +1112,7 @@ namespace BetterHoe.Grid
             private readonly string _name;
             private GameObject _object;
             private Mesh _mesh;
+            private Material _material;
             private bool _warned;
 
             public Layer(string name)
@@ -1155,9 +1156,9 @@ namespace BetterHoe.Grid
                 _object.AddComponent<MeshFilter>().sharedMesh = _mesh;
                 MeshRenderer renderer = _object.AddComponent<MeshRenderer>();
                 /* The same material for both submeshes. */
-                Material material = new Material(shader);
+                _material = new Material(shader);
                 // One slot for each of the two submeshes Apply fills.
-                renderer.sharedMaterials = new[] { material, material };
+                renderer.sharedMaterials = new[] { _material, _material };
                 renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 renderer.receiveShadows = false;
 
@@ -1226,9 +1227,16 @@ namespace BetterHoe.Grid
                     Object.Destroy(_mesh);
                 }
 
+                // Destroying the object leaves its shared material alive.
+                if (_material != null)
+                {
+                    Object.Destroy(_material);
+                }
+
                 // Cleared so the next Ensure creates fresh objects.
                 _object = null;
                 _mesh = null;
+                _material = null;
             }
         }
     }
