@@ -391,7 +391,7 @@ namespace BetterHoe.Core
             _harmony = harmony;
             _log = log;
 
-            var everything = new List<Type>();
+            var core = new List<Type>();
             foreach (var type in AccessTools.GetTypesFromAssembly(OurAssembly))
             {
                 if (!type.IsDefined(typeof(HarmonyPatch), false))
@@ -402,7 +402,7 @@ namespace BetterHoe.Core
                 Owners[type] = attribute?.Name;
                 if (attribute == null)
                 {
-                    everything.Add(type);
+                    core.Add(type);
                 }
                 else if (Features.TryGetValue(attribute.Name, out var members))
                 {
@@ -419,7 +419,7 @@ namespace BetterHoe.Core
 
             // Core classes go first. The first failure unpatches everything and returns false
             // before any feature is tried.
-            foreach (var type in everything)
+            foreach (var type in core)
             {
                 if (!TryPatch(type, out var problem))
                 {

@@ -70,21 +70,21 @@ namespace BetterHoe.Pieces
             }
 
             // Icons for the height pieces are derived from the raise piece's icon.
-            Sprite flatBase = PrefabManager.Instance.GetPrefab(RaisePrefab)?.GetComponent<Piece>()?.m_icon;
+            Sprite raiseIcon = PrefabManager.Instance.GetPrefab(RaisePrefab)?.GetComponent<Piece>()?.m_icon;
             // Each new piece clones the vanilla prefab named second. Without the raise icon, every
             // custom icon is null.
             AddPiece(RampName, LevelPrefab,
                      "$betterhoe_piece_ramp", "$betterhoe_piece_ramp_description",
-                     flatBase != null ? IconMaker.Ramp(flatBase) : null);
+                     raiseIcon != null ? IconMaker.Ramp(raiseIcon) : null);
             AddPiece(SmoothName, LevelPrefab,
                      "$betterhoe_piece_smooth", "$betterhoe_piece_smooth_description",
-                     flatBase != null ? IconMaker.Smooth(flatBase) : null);
+                     raiseIcon != null ? IconMaker.Smooth(raiseIcon) : null);
             AddPiece(LowerName, RaisePrefab,
                      "$betterhoe_piece_lower", "$betterhoe_piece_lower_description",
-                     flatBase != null ? IconMaker.FlipVertically(flatBase) : null);
+                     raiseIcon != null ? IconMaker.FlipVertically(raiseIcon) : null);
             AddPiece(ResetHeightName, LevelPrefab,
                      "$betterhoe_piece_reset_height", "$betterhoe_piece_reset_height_description",
-                     flatBase != null ? IconMaker.ResetArrow(flatBase) : null);
+                     raiseIcon != null ? IconMaker.ResetArrow(raiseIcon) : null);
             // No custom icon for these two.
             AddPiece(CultivateName, CultivatePrefab,
                      "$betterhoe_piece_cultivate", "$betterhoe_piece_cultivate_description",

@@ -137,8 +137,8 @@ namespace BetterHoe.Terrain
         private static int _rampLimitFrame = -100;
 
         /// <summary>The ramp's ground, see <see cref="RampExceedsLimit"/>.</summary>
-        private static readonly List<(int x, int z, float height, float t)> RampVertices
-            = new List<(int x, int z, float height, float t)>();
+        private static readonly List<(int x, int z, float height, float weight)> RampVertices
+            = new List<(int x, int z, float height, float weight)>();
 
         /// <summary>True while the area shows, that is a terrain tool is the one selected.</summary>
         internal static bool Active { get; private set; }
@@ -976,10 +976,10 @@ namespace BetterHoe.Terrain
         {
             // Fills the shared RampVertices list, overwriting whatever was in it.
             ramp.Vertices(RampVertices);
-            foreach ((int x, int z, float height, float t) in RampVertices)
+            foreach ((int x, int z, float height, float weight) in RampVertices)
             {
                 if (TerrainHeights.TryGet(x, z, out float start, out float baseHeight)
-                    && Mathf.Abs(Mathf.Lerp(start, height, t) - baseHeight) > 8.01f)
+                    && Mathf.Abs(Mathf.Lerp(start, height, weight) - baseHeight) > 8.01f)
                 {
                     return true;
                 }
@@ -1022,7 +1022,7 @@ namespace BetterHoe.Terrain
             // Refills the shared list, which a limit check may have filled for an earlier ramp.
             ramp.Vertices(RampVertices);
             var vertices = new List<(int cx, int cz)>();
-            foreach ((int x, int z, float height, float t) in RampVertices)
+            foreach ((int x, int z, float height, float weight) in RampVertices)
             {
                 vertices.Add((x, z));
             }
@@ -1032,11 +1032,11 @@ namespace BetterHoe.Terrain
             }
 
             TerrainEdits edits = new TerrainEdits();
-            foreach ((int x, int z, float height, float t) in RampVertices)
+            foreach ((int x, int z, float height, float weight) in RampVertices)
             {
-                // Each vertex takes the ramp's height with its own weight t, the same weight
+                // Each vertex takes the ramp's height with its own weight, the same weight
                 // RampExceedsLimit used.
-                edits.SetHeight(x, z, height, t);
+                edits.SetHeight(x, z, height, weight);
             }
             if (Paints(HoeTool.Ramp))
             {
@@ -1205,7 +1205,7 @@ namespace BetterHoe.Terrain
             Overlay.ShowWall(_aimPoint, _aimNormal, GridStep, level);
         }
 
-        /// <summary>The square size of the grid over a face, the same step as Level ground's snap when Valheim Hammer is installed.</summary>
+        /// <summary>The square size of the grid over a face, the same step as Level ground's snap when BetterHammer is installed.</summary>
         private static float GridStep => HammerBridge.GridSnapDistance() ?? 0.5f;
 
         /// <summary>Rounds a height to the grid's step, like Level ground's snap, or leaves it as it is without that step.</summary>
