@@ -36,7 +36,7 @@ namespace BetterHoe.Equip
         /// The button is queried under its name joined to the plugin id with "!", not under
         /// ButtonName alone.
         /// </summary>
-        private static string ButtonQueryName => ButtonName + "!" + "norvedor.betterhoe";
+        private static string ButtonQueryName => ButtonName + "!" + BetterHoePlugin.Guid;
 
         public static void BindConfig(ConfigFile config)
         {
@@ -47,7 +47,7 @@ namespace BetterHoe.Equip
                 "Rebindable from the in-game controls menu.");
             // The button is tied to the same config entry as the binding, so a key chosen in the
             // controls menu is the value KeyDown reads.
-            InputManager.Instance.AddButton("norvedor.betterhoe", new ButtonConfig
+            InputManager.Instance.AddButton(BetterHoePlugin.Guid, new ButtonConfig
             {
                 Name = ButtonName,
                 Config = _key.KeyEntry,

@@ -84,11 +84,11 @@ internal sealed class TerrainSnapshot
     /// <summary>Puts the values back, and tells the other players about it.</summary>
     public void Restore(TerrainComp compiler, Vector3 center, float radius)
     {
-        // The layout is the number 2, then the centre and radius, then a height count with index,
-        // flag and two deltas per vertex, then a paint count with index, flag and r, g, b, a per
-        // vertex. The reader has to follow this order.
+        // The layout is TerrainRpc.Version, then the centre and radius, then a height count with
+        // index, flag and two deltas per vertex, then a paint count with index, flag and r, g, b, a
+        // per vertex. The reader has to follow this order.
         var package = new ZPackage();
-        package.Write(2);
+        package.Write(TerrainRpc.Version);
         package.Write(center);
         package.Write(radius);
         package.Write(_heightIndices.Length);

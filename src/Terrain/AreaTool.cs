@@ -18,6 +18,7 @@ using HarmonyLib;
 using BetterHoe.Core;
 using BetterHoe.Grid;
 using BetterHoe.History;
+using BetterHoe.Pieces;
 using BetterHoe.UI;
 
 namespace BetterHoe.Terrain
@@ -341,22 +342,22 @@ namespace BetterHoe.Terrain
                     return HoeTool.PaintDirt;
                 case "paved_road_v2":
                     return HoeTool.PaintPaved;
-                case "BetterHoe_Lower":
+                case HoePieces.LowerName:
                     own = true;
                     return HoeTool.Lower;
-                case "BetterHoe_Ramp":
+                case HoePieces.RampName:
                     own = true;
                     return HoeTool.Ramp;
-                case "BetterHoe_ResetHeight":
+                case HoePieces.ResetHeightName:
                     own = true;
                     return HoeTool.ResetHeight;
-                case "BetterHoe_Smooth":
+                case HoePieces.SmoothName:
                     own = true;
                     return HoeTool.Smooth;
-                case "BetterHoe_Cultivate":
+                case HoePieces.CultivateName:
                     own = true;
                     return HoeTool.PaintCultivate;
-                case "BetterHoe_ResetPaint":
+                case HoePieces.ResetPaintName:
                     own = true;
                     return HoeTool.PaintReset;
                 default:
