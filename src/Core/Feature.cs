@@ -558,7 +558,7 @@ namespace BetterHoe.Core
                     // cached, so a later scan reads it again.
                     if (unreadable != null)
                     {
-                        return (method.DeclaringType?.Name + "." + method.Name) + " uses something the game no longer has (" + unreadable + ")";
+                        return method.DeclaringType?.Name + "." + method.Name + " uses something the game no longer has (" + unreadable + ")";
                     }
                     Callees[method] = callees;
                 }
@@ -683,7 +683,7 @@ namespace BetterHoe.Core
         /// Built from every public static field of OpCodes and keyed by the same value MemberTokens
         /// computes.
         /// </summary>
-        private static readonly Dictionary<short, OpCode> OpCodesByValue = typeof(System.Reflection.Emit.OpCodes)
+        private static readonly Dictionary<short, OpCode> OpCodesByValue = typeof(OpCodes)
             .GetFields(BindingFlags.Public | BindingFlags.Static)
             .Select(field => (OpCode)field.GetValue(null))
             .ToDictionary(code => code.Value, code => code);

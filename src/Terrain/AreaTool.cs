@@ -934,7 +934,7 @@ namespace BetterHoe.Terrain
                 Width.ToString(CultureInfo.InvariantCulture), Metres(ramp.Length), Metres(Blend));
             text += "\n" + PointHeightText("$betterhoe_readout_ramp_end_height", ramp.End.y);
             text += "\n" + Localization.instance.Localize("$betterhoe_readout_ramp_slope",
-                ((ramp.Rise >= 0f ? "+" : "") + Metres(ramp.Rise)),
+                (ramp.Rise >= 0f ? "+" : "") + Metres(ramp.Rise),
                 ramp.SlopeDegrees.ToString("0.#", CultureInfo.InvariantCulture));
             // An invalid ramp shows the too-short line instead of the limit line, and is never
             // checked against the limit.
@@ -1202,7 +1202,7 @@ namespace BetterHoe.Terrain
                 return;
             }
             // Only Level ground shows its height on the wall grid.
-            float? level = tool.Shape == ShapeMode.Flatten ? ToolValue(tool) : (float?)null;
+            float? level = tool.Shape == ShapeMode.Flatten ? ToolValue(tool) : null;
             Overlay.ShowWall(_aimPoint, _aimNormal, GridStep, level);
         }
 

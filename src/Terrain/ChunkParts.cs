@@ -24,8 +24,8 @@ namespace BetterHoe.Terrain
             // Chunks are centred on multiples of 64. For example, aim.x = 100 gives cx = 2 and a
             // chunk spanning x 96 to 160; the offset picks the upper 32 cells only from 128 on, so
             // 100 keeps the lower half.
-            int cx = Mathf.RoundToInt(aim.x / (float)Zone);
-            int cz = Mathf.RoundToInt(aim.z / (float)Zone);
+            int cx = Mathf.RoundToInt(aim.x / Zone);
+            int cz = Mathf.RoundToInt(aim.z / Zone);
             int minX = cx * Zone - Half;
             int minZ = cz * Zone - Half;
             int offsetX = aim.x >= cx * Zone ? Half : 0;

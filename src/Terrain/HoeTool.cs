@@ -70,9 +70,8 @@ namespace BetterHoe.Terrain
         {
             get
             {
-                ShapeMode s = Shape;
-                return s == ShapeMode.Flatten || s == ShapeMode.Raise || s == ShapeMode.Lower
-                    || s == ShapeMode.Ramp;
+                return Shape == ShapeMode.Flatten || Shape == ShapeMode.Raise
+                    || Shape == ShapeMode.Lower || Shape == ShapeMode.Ramp;
             }
         }
 

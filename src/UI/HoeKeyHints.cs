@@ -134,19 +134,19 @@ internal static class HoeKeyHints
             // defaults to Right, so only left rows set it.
             Side = Side.Left,
             Keys = new[] { "Left Alt" },
-            Label = state => AltLabel(state),
+            Label = AltLabel,
         },
         new Hint
         {
             Side = Side.Left,
             Keys = new[] { "Left Ctrl" },
-            Label = state => CtrlLabel(state),
+            Label = CtrlLabel,
         },
         new Hint
         {
             Side = Side.Left,
             Keys = new[] { "Left Shift" },
-            Label = state => ShiftLabel(state),
+            Label = ShiftLabel,
         },
         new Hint
         {
@@ -762,7 +762,7 @@ internal static class HoeKeyHints
     // The key background images of a row.
     private static RectTransform[] KeyBoxes(Hint hint) =>
         KeyGroup(hint).Cast<Transform>()
-            .Where(child => child.GetComponent<UnityEngine.UI.Image>() != null)
+            .Where(child => child.GetComponent<Image>() != null)
             .Cast<RectTransform>()
             .ToArray();
 
