@@ -55,7 +55,7 @@ namespace BetterHoe.Grid
         /// The step without the hammer add-on, also drawn for a step of 0 or below (the add-on's
         /// snapping off), on which the line loops would never end.
         /// </summary>
-        private const float DefaultLineStep = 0.5f;
+        internal const float DefaultLineStep = 0.5f;
 
         private float _lineStep = DefaultLineStep;
 

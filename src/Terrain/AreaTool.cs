@@ -1207,7 +1207,7 @@ namespace BetterHoe.Terrain
         }
 
         /// <summary>The square size of the grid over a face, the same step as Level ground's snap when BetterHammer is installed.</summary>
-        private static float GridStep => HammerBridge.GridSnapDistance() ?? 0.5f;
+        private static float GridStep => HammerBridge.GridSnapDistance() ?? GridOverlay.DefaultLineStep;
 
         /// <summary>Rounds a height to the grid's step, like Level ground's snap, or leaves it as it is without that step.</summary>
         private static float SnapHeight(float height)
